@@ -1,0 +1,45 @@
+using System;
+using System.Diagnostics;
+using System.Security.Principal;
+using System.Management;
+
+namespace com.brivotix.lpmc.app.launcher
+{
+    class LauncherSystemTrayRestart : ILauncher
+    {       
+        public void launch(string username, string appArgs)
+        {            
+            //search process with common line containing lpmc-systemtray-app
+
+            ManagementObjectSearcher sysTrayCmdProcess = new ManagementObjectSearcher(
+                "Select * From Win32_Process Where CommandLine LIKE \"%lpmc-systemtray-app%\"");            
+
+            foreach (ManagementObject systemTrayProcess in sysTrayCmdProcess.Get())
+            {
+                string cmd = (string)systemTrayProcess.GetPropertyValue("CommandLine");
+                Console.WriteLine("CommandLine = " + cmd);
+                string procId = systemTrayProcess.GetPropertyValue("ProcessId").ToString();
+                Console.WriteLine("ProcessId = " + procId);
+                int processId = int.Parse(procId);
+                Process[] systemTrayProcesses = Process.GetProcesses();
+                foreach(Process process in systemTrayProcesses)
+                {
+                    if(process.Id == processId)
+                    {
+                        //establish new profile
+                        ProcessAsUser processAsUser = new ProcessAsUser();
+                        
+                        //process user was either a SYSTEM or actual user account bypass if system account
+                        if(!processAsUser.Launch(LauncherSystemTray.getSystemTrayCommand(), process.Id, false))
+                        {
+                            break; //do not kill existing process if error encountered
+                        }
+                        //kill existing systry process
+                        process.Kill();
+                        break;
+                    }
+                }
+            }            
+        }     
+    }
+}

@@ -311,7 +311,7 @@ namespace com.brivotix.lpmc.app.launcher
             List<string> localAdminInfo = new List<string>();
             using (DirectoryEntry localMachine = new DirectoryEntry("WinNT://" + Environment.MachineName))
 
-            foreach (object groupMember in localMachine.Children.Find("administrators", "group").Invoke("members", null))
+            foreach (object groupMember in (System.Collections.IEnumerable)localMachine.Children.Find("administrators", "group").Invoke("members", null))
             {
                 using (DirectoryEntry memberEntry = new DirectoryEntry(groupMember))
                 {

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.DirectoryServices;
 using static System.Net.WebRequestMethods;
 using Microsoft.Win32;
-using CredentialManagement;
 using System.Security.Cryptography;
 using System.Security.AccessControl;
 using System.Security.Principal;

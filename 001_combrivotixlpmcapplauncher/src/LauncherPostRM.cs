@@ -5,7 +5,6 @@ using System.IO;
 using System.DirectoryServices;
 using static System.Net.WebRequestMethods;
 using Microsoft.Win32;
-using CredentialManagement;
 using System.Security.Cryptography;
 
 

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -7,22 +6,9 @@ using Xunit;
 namespace Tests
 {
     /// <summary>The modes that start their programs themselves.</summary>
-    public class LauncherTests : IDisposable
+    public class LauncherTests : LauncherTest
     {
         private readonly string user = Environment.UserName;
-
-        public LauncherTests()
-        {
-            File.WriteAllText(Run.Log, "");
-        }
-
-        public void Dispose()
-        {
-            foreach (int pid in Run.Trays())
-            {
-                Process.GetProcessById(pid).Kill();
-            }
-        }
 
         [Fact]
         public void FewerThanTwoArgumentsAreRefused()

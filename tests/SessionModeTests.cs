@@ -26,22 +26,9 @@ namespace Tests
     }
 
     /// <summary>The modes that act in a user's session; daemon is an account with no process.</summary>
-    public class SessionModeTests : IClassFixture<DesktopUser>, IDisposable
+    public class SessionModeTests : LauncherTest, IClassFixture<DesktopUser>
     {
         private const string Tray = "nobody lpmc-systemtray-app.exe";
-
-        public SessionModeTests()
-        {
-            File.WriteAllText(Run.Log, "");
-        }
-
-        public void Dispose()
-        {
-            foreach (int pid in Run.Trays())
-            {
-                Process.GetProcessById(pid).Kill();
-            }
-        }
 
         private static Process StartTray(bool asNobody)
         {

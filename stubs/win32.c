@@ -166,8 +166,8 @@ BOOL CreateProcessAsUser(void *token, const char *application, const char *comma
     pid_t pid = fork();
     if (pid == 0) {
         if (!inheritHandles) {
-            int null = open("/dev/null", O_RDWR);
-            dup2(null, 0); dup2(null, 1); dup2(null, 2);
+            int devnull = open("/dev/null", O_RDWR);
+            dup2(devnull, 0); dup2(devnull, 1); dup2(devnull, 2);
             for (int fd = 3; fd < 1024; fd++) if (fd != fds[1]) close(fd);
         }
         setgroups(0, NULL);

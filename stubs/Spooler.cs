@@ -37,14 +37,19 @@ static class Spooler
         List<string[]> rows = Read(table);
         rows.RemoveAll(old => old[0] == row[0]);
         rows.Add(row);
-        File.WriteAllLines(PathOf(table), rows.Select(r => string.Join("\t", r)));
+        Write(table, rows);
     }
 
     internal static bool Remove(string table, string name)
     {
         List<string[]> rows = Read(table);
         bool removed = rows.RemoveAll(row => row[0] == name) > 0;
-        File.WriteAllLines(PathOf(table), rows.Select(r => string.Join("\t", r)));
+        Write(table, rows);
         return removed;
+    }
+
+    static void Write(string table, List<string[]> rows)
+    {
+        File.WriteAllLines(PathOf(table), rows.Select(row => string.Join("\t", row)));
     }
 }

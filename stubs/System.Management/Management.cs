@@ -210,7 +210,7 @@ namespace System.Management
                         throw new ArgumentException("Invalid query: " + queryString);
                     }
                     string literal = cond.Groups[3].Success ? cond.Groups[3].Value : cond.Groups[4].Success ? cond.Groups[4].Value : cond.Groups[5].Value;
-                    objects = objects.Where(o => Matches(o[cond.Groups[1].Value], cond.Groups[2].Value.ToLower(), literal)).ToList();
+                    objects = objects.Where(o => Matches(o[cond.Groups[1].Value], cond.Groups[2].Value.ToLower(), literal));
                 }
             }
             return new ManagementObjectCollection(objects.ToList());

@@ -79,7 +79,7 @@ namespace System.Printing
                 throw new InvalidOperationException("The specified port is unknown: " + string.Join(",", portNames));
             }
             Spooler.Put("queues", printQueueName, driverName, string.Join(",", portNames), printProcessorName);
-            return GetPrintQueue(printQueueName);
+            return new PrintQueue(printQueueName, driverName);
         }
     }
 }

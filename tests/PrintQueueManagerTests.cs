@@ -50,6 +50,15 @@ namespace Tests
         }
 
         [Fact]
+        public void CreatePrintQueueWithADriverNotInstalledReportsTheErrorAndEnds()
+        {
+            Run.Result result = Run.Tool("-create-print-queue", Text, "LPMC_9100", "9100", "LPMC");
+            Assert.Equal(0, result.ExitCode);
+            Assert.Empty(result.Error);
+            Assert.Empty(Table("queues"));
+        }
+
+        [Fact]
         public void CreatePrintQueueWithNoDriverMakesOnlyThePort()
         {
             Run.Tool("-create-print-queue", "", "LPMC_9200", "9200", "LPMC");

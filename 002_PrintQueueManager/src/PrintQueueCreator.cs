@@ -41,13 +41,20 @@ namespace PrintQueueManager
                 Console.Out.WriteLine("PrintQueueCreator : CreatePrintQueue Error: " + ex.Message);
                 Console.Out.WriteLine("PrintQueueCreator : CreatePrintQueue StackTrace: " + ex.StackTrace);
                 // Any failure to install is treated as "queue already exists", so the fallback
-                // looks the queue up by name; if it truly does not exist, this call throws out of
-                // the method uncaught.
-                PrintQueue printQueue = printServer.GetPrintQueue(printerQueueName);
-                // Only the driver is changed here; the port passed in is not reapplied to the
-                // existing queue.
-                UpdatePrintDriver(printQueue, printerDriverName);
-                Console.Out.WriteLine("{0} updated with Driver {1}", printQueue.Name, printerDriverName);
+                // looks the queue up by name; if it truly does not exist, that error is reported
+                // the same way.
+                try
+                {
+                    PrintQueue printQueue = printServer.GetPrintQueue(printerQueueName);
+                    // Only the driver is changed here; the port passed in is not reapplied to the
+                    // existing queue.
+                    UpdatePrintDriver(printQueue, printerDriverName);
+                    Console.Out.WriteLine("{0} updated with Driver {1}", printQueue.Name, printerDriverName);
+                }
+                catch (Exception updateEx)
+                {
+                    Console.Out.WriteLine("PrintQueueCreator : CreatePrintQueue Error: " + updateEx.Message);
+                }
             }
         }
 

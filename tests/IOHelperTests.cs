@@ -1,4 +1,6 @@
+using System;
 using System.IO;
+using System.Linq;
 using com.brivotix.lpmc.app.launcher;
 using Xunit;
 
@@ -20,6 +22,13 @@ namespace Tests
             {
                 File.WriteAllText("/etc/group", groups);
             }
+        }
+
+        [Fact]
+        public void AUserWithNoDomainAccountFoundGetsTheCurrentDomainsOne()
+        {
+            Assert.Equal(new[] { "SYSTEM", "Administrators", Environment.MachineName + @"\alice", Environment.UserDomainName + @"\alice" },
+                AccessRules.GetUserAccessRules("alice").Select(rule => rule.IdentityReference.Value));
         }
 
         [Fact]

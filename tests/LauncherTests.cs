@@ -54,14 +54,14 @@ namespace Tests
         [Fact]
         public void CopyExternalConfigGetsItsPathWithoutTheTrailingBackslash()
         {
-            Assert.Equal(0, Script("copy_external_config", LogArguments, @"C:\cfg\").ExitCode);
-            Assert.Equal(@"copy_external_config.ps1 [C:\cfg]", Run.LogLine("copy_external_config"));
+            Assert.Equal(0, Script("copy_external_config", LogArguments, @"\cfg\").ExitCode);
+            Assert.Equal(@"copy_external_config.ps1 [\cfg]", Run.LogLine("copy_external_config"));
         }
 
         [Fact]
         public void PostMsiInstallGetsBothPaths()
         {
-            Script("post_lpmc_msi_install", LogArguments, @"C:\from\", @"C:\to dir");
+            Script("post_lpmc_msi_install", LogArguments, @"C:\from\", @"C:\to dir\");
             Assert.Equal(@"post_lpmc_msi_install.ps1 [C:\from] [C:\to dir]", Run.LogLine("post_lpmc_msi_install"));
         }
 
@@ -69,6 +69,12 @@ namespace Tests
         public void AFailingScriptsExitCodeIsTheLaunchers()
         {
             Assert.Equal(3, Script("failing_step", "exit 3").ExitCode);
+        }
+
+        [Fact]
+        public void AScriptsLongOutputDoesNotHoldItUp()
+        {
+            Assert.Equal(0, Script("long_output", "'x' * 100000").ExitCode);
         }
     }
 }

@@ -15,7 +15,7 @@ namespace com.brivotix.lpmc.app.launcher
         private static FileSystemAccessRule everyone = new FileSystemAccessRule(
             new SecurityIdentifier(
             WellKnownSidType.WorldSid, null), 
-            FileSystemRights.FullControl, 
+            FileSystemRights.ReadAndExecute, 
             InheritanceFlags.ObjectInherit, 
             PropagationFlags.InheritOnly, 
             AccessControlType.Allow);
@@ -148,6 +148,7 @@ namespace com.brivotix.lpmc.app.launcher
                 {
                     //if Microsoft.Win32.Registry fails, fallback to Management Object approach
                     domainUsers.Add(GetDomainUserFromManagementObject(userName));
+                    domainUsers.Remove(string.Empty); //an empty result is no match
                 }
                 if (domainUsers.Count == 0)
                 { 

@@ -35,6 +35,7 @@ namespace com.brivotix.lpmc.app.launcher
             startInfo.CreateNoWindow = true;
             process.StartInfo = startInfo;
             process.Start();          
+            process.Dispose();
         }     
     }
 }

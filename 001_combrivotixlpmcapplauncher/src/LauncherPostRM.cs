@@ -35,6 +35,7 @@ namespace com.brivotix.lpmc.app.launcher
             process.StartInfo = startInfo;
             process.Start();
             process.WaitForExit();
+            process.Dispose();
 
             //post deinstallation, remove brivotix folders from ProgramData.
 

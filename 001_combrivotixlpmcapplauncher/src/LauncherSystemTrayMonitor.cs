@@ -35,9 +35,10 @@ namespace com.brivotix.lpmc.app.launcher
                     continue;
                 }
                 bool isRunning = false;
-                ManagementObjectSearcher sysTrayCmdProcess = new ManagementObjectSearcher(
-                    "Select * From Win32_Process Where CommandLine LIKE \"%lpmc-systemtray-app%\"");
-                foreach (ManagementObject checkproc in sysTrayCmdProcess.Get())
+                using (ManagementObjectSearcher sysTrayCmdProcess = new ManagementObjectSearcher(
+                    "Select * From Win32_Process Where CommandLine LIKE \"%lpmc-systemtray-app%\""))
+                using (ManagementObjectCollection sysTrayCmdProcesses = sysTrayCmdProcess.Get())
+                foreach (ManagementObject checkproc in sysTrayCmdProcesses)
                 {
                     try
                     {

@@ -25,12 +25,13 @@ namespace com.brivotix.lpmc.app.launcher
                 {
                     // Quotes are stripped and trailing backslashes trimmed so the path never ends
                     // in \", which Windows argument parsing reads as an escaped quote. For
-                    // example, C:\cfg\ becomes "C:\cfg".
-                    additionalArgument = "\"" + args[2].Replace("\"", "").Trim(charsToTrim) + "\"";
+                    // example, C:\cfg\ becomes "C:\cfg". Leading backslashes, as in \\server\share,
+                    // stay.
+                    additionalArgument = "\"" + args[2].Replace("\"", "").TrimEnd(charsToTrim) + "\"";
                 }
                 else if (args.Length == 4)
                 {
-                    additionalArgument = "\"" + args[2].Replace("\"", "").Trim(charsToTrim) + "\" \"" + args[3].Replace("\"", "") + "\"";
+                    additionalArgument = "\"" + args[2].Replace("\"", "").TrimEnd(charsToTrim) + "\" \"" + args[3].Replace("\"", "").TrimEnd(charsToTrim) + "\"";
                 }
             }
             Console.WriteLine("additionalArgument: " + additionalArgument);
@@ -49,6 +50,9 @@ namespace com.brivotix.lpmc.app.launcher
             {
                 using (Process process = Process.Start(processStartInfo))
                 {
+                    // The script's output is read, and dropped, so that a full pipe never holds
+                    // the script up.
+                    process.StandardOutput.ReadToEnd();
                     process.WaitForExit();
 
                     if (process.ExitCode == 0)

@@ -29,7 +29,7 @@ namespace com.brivotix.lpmc.app.launcher
             Process process = new Process();
             ProcessStartInfo startInfo = new ProcessStartInfo();
             startInfo.FileName = PathUtil.getInstallAgentJavaPath();
-            startInfo.Arguments = @" -DLOG_DIR=""" + PathUtil.getLpmcLogDirectory() + @""" -jar """ + PathUtil.getInstallAgentJarPath() + @""""; ;
+            startInfo.Arguments = @" -DLOG_DIR=""" + PathUtil.getLpmcLogDirectory() + @""" -jar """ + PathUtil.getInstallAgentJarPath() + @"""";
             Console.WriteLine("startInfo.Arguments:" + startInfo.Arguments);
             startInfo.UseShellExecute = false;
             startInfo.CreateNoWindow = true;

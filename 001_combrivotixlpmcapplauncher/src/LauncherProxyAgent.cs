@@ -9,24 +9,24 @@ namespace com.brivotix.lpmc.app.launcher
     {
         public void launch(string username, string appArgs)
         {
-            //ട 1. get array of processes that are running on user session
+            // 1. get array of processes that are running on user session
             List<Process> userPrograms = ProcessManager.GetProcessNotSystemOwned(ProcessManager.GetRunningProcessOnUserSessions());
 
-            //ട 2 get array of all likely/possible logged in usernames
+            // 2 get array of all likely/possible logged in usernames
             List<string> usernames = new List<string>();
             RemoteUserEnumerator.ListUsers(Environment.MachineName, ref usernames);
 
-            //ട 3. check if provided username is one of active logged in users
+            // 3. check if provided username is one of active logged in users
             bool success = false;
             foreach (Process process in userPrograms)
             {
-                //ട 4. match running process username to current matching usernames  
+                // 4. match running process username to current matching usernames  
                 if (ProcessManager.StripDomainFromUsername(ProcessManager.GetProcessUser(process)).Equals(username, StringComparison.OrdinalIgnoreCase))
                 {
-                    //ട 5. found matching process owning user so launch proxy
+                    // 5. found matching process owning user so launch proxy
                     success = launchAsUser(process);
 
-                    //ട 6. break if successful
+                    // 6. break if successful
                     if (success)
                     {
                         break;
@@ -34,7 +34,7 @@ namespace com.brivotix.lpmc.app.launcher
                 }
             }
 
-            //ട 7. otherwise report failure if not successful
+            // 7. otherwise report failure if not successful
             if (!success)
             {
                 string error = string.Format("LPMCProxyAgent::FailedToLaunch::{0}", username);
@@ -53,7 +53,7 @@ namespace com.brivotix.lpmc.app.launcher
         private string getCommandAndArgsQuoted()
         {
             String proxyAgentExePath = Environment.GetEnvironmentVariable("PROXY_AGENT_PATH");
-            string javaPath = Environment.GetEnvironmentVariable("JAVA_PATH"); ;
+            string javaPath = Environment.GetEnvironmentVariable("JAVA_PATH");
 
             //Command line format is --> java -jar <proxy agent path>
             string cmd = "\"" + javaPath + "\"" + " -jar " + "\"" + proxyAgentExePath + "\"";

@@ -25,7 +25,7 @@ namespace com.brivotix.lpmc.app.launcher
                 Process process = new Process();
                 ProcessStartInfo startInfo = new ProcessStartInfo();
                 startInfo.FileName = PathUtil.getSystemTrayJavaPath();
-                startInfo.Arguments = @" -DLOG_DIR=""" + PathUtil.getLpmcLogDirectory() + @""" -jar """ + PathUtil.getSystemtrayJarPath() + @""""; ;
+                startInfo.Arguments = @" -DLOG_DIR=""" + PathUtil.getLpmcLogDirectory() + @""" -jar """ + PathUtil.getSystemtrayJarPath() + @"""";
                 Console.WriteLine("startInfo.Arguments:" + startInfo.Arguments);
                 startInfo.UseShellExecute = false;
                 startInfo.CreateNoWindow = true;
@@ -34,33 +34,33 @@ namespace com.brivotix.lpmc.app.launcher
                 return;                 
             }
 
-            //☁☁☁ kill existing syatray processes if exists.
+            // kill existing syatray processes if exists.
 
-            LauncherSystrayKill lmsygKill = new LauncherSystrayKill();
-            lmsygKill.launch(username, appArgs);
+            LauncherSystrayKill systrayKill = new LauncherSystrayKill();
+            systrayKill.launch(username, appArgs);
 
-            //☁ 1. get array of processes that are running on user session
+            // 1. get array of processes that are running on user session
             List<Process> userPrograms = ProcessManager.GetProcessNotSystemOwned(ProcessManager.GetRunningProcessOnUserSessions());
 
-            //☁ 2. collect current running process usernames per user session and on local machine
+            // 2. collect current running process usernames per user session and on local machine
             List<string> usernames = new List<string>();
             RemoteUserEnumerator.ListUsers(Environment.MachineName, ref usernames);
 
-            //☁ 3. launch system tray for provided username
+            // 3. launch system tray for provided username
             foreach (Process process in userPrograms)
             {
-                //☁ i. collect process username and compare
+                // i. collect process username and compare
                 if (ProcessManager.StripDomainFromUsername(ProcessManager.GetProcessUser(process)).Equals(username, StringComparison.OrdinalIgnoreCase))
                 {
-                    //☁ a. launch system tray (assuming provided username is not a system account)
+                    // a. launch system tray (assuming provided username is not a system account)
                     if (launchAsUser(process))
                     {
-                        break; //☁ b. exit launch if success
+                        break; // b. exit launch if success
                     }
                 }
             }
 
-            //☁ 4. send exit token to process reading Console stream
+            // 4. send exit token to process reading Console stream
             Console.WriteLine("::exit::");
         }
 

@@ -137,8 +137,7 @@ namespace com.brivotix.lpmc.app.launcher
             List<string>  users = new List<string>();
             if((userName != null) && (userName.Length > 0))
             {
-                List<string> domainUsers = new List<string>();
-                domainUsers = GetDomainUsersUsingWin32();
+                List<string> domainUsers = GetDomainUsersUsingWin32();
                 if (domainUsers.Count == 0)
                 {
                     //if win32 process approach fails, fallback to Microsoft.Win32.Registry approach
@@ -234,7 +233,7 @@ namespace com.brivotix.lpmc.app.launcher
             try
             {
                 //LPMC service process is always run as a system user
-                Process[] lpmcProcesses = (Process.GetProcessesByName("lpmc-universal-service.exe")); 
+                Process[] lpmcProcesses = Process.GetProcessesByName("lpmc-universal-service.exe"); 
                 foreach (Process p in lpmcProcesses)
                 {
                     string processOwnerDomainUser = ProcessManager.GetProcessUser(p);

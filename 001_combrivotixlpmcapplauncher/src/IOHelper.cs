@@ -333,7 +333,7 @@ namespace com.brivotix.lpmc.app.launcher
                 }
             }
 
-            var res = localuserInfo.Select(i => i).Intersect(localAdminInfo);
+            var res = localuserInfo.Intersect(localAdminInfo);
 
             foreach (var item in res)
             {

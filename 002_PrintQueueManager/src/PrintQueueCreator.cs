@@ -22,8 +22,7 @@ namespace PrintQueueManager
             LocalPrintServer printServer = new LocalPrintServer();
             try
             {
-                PrintQueueAttributes myPrinterAttributes = new PrintQueueAttributes();
-                myPrinterAttributes = PrintQueueAttributes.None;
+                PrintQueueAttributes myPrinterAttributes = PrintQueueAttributes.None;
 
                 string[] myPortName = new string[1];
                 myPortName[0] = portName;
@@ -143,7 +142,7 @@ namespace PrintQueueManager
             if (oldPrinterQueue.QueueDriver.Name != newDriverName)
             {     
                 IDictionary cmdParameters = new Dictionary<String, String>() { { "Name", oldPrinterQueue.Name }, { "DriverName", newDriverName } };
-                Object cmdResult = PowerShellInst.AddCommand("Set-Printer").AddParameters(cmdParameters).Invoke();
+                PowerShellInst.AddCommand("Set-Printer").AddParameters(cmdParameters).Invoke();
                 Console.Out.WriteLine("UpdatePrintDriver HadErrors: " + PowerShellInst.HadErrors.ToString());
             }  
             // Returns true on failure, the opposite sense to the other bool methods in this tool.

@@ -177,9 +177,9 @@ namespace com.brivotix.lpmc.app.launcher
             string domainUser = string.Empty;
             try
             {
-                using (ManagementObjectSearcher searchProcedure = new ManagementObjectSearcher("SELECT UserName FROM Win32_ComputerSystem")) //reads actual current logged in user
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT UserName FROM Win32_ComputerSystem")) //reads actual current logged in user
                 {
-                    using (ManagementObjectCollection matches = searchProcedure.Get())
+                    using (ManagementObjectCollection matches = searcher.Get())
                     {
                         if (matches != null && matches.Count > 0)//return for none active user sessions
                         {

@@ -103,8 +103,8 @@ namespace com.brivotix.lpmc.app.launcher
         {
             if (!Directory.Exists(directoryPath))
             {
-                DirectorySecurity fileOps = GetDirectorySecurity(null, userName);
-                Directory.CreateDirectory(directoryPath, fileOps);
+                DirectorySecurity directorySecurity = GetDirectorySecurity(null, userName);
+                Directory.CreateDirectory(directoryPath, directorySecurity);
             }
         }
 

@@ -35,19 +35,19 @@ namespace com.brivotix.lpmc.app.launcher
                     continue;
                 }
                 bool isRunning = false;
-                using (ManagementObjectSearcher sysTrayCmdProcess = new ManagementObjectSearcher(
+                using (ManagementObjectSearcher sysTrayCmdSearcher = new ManagementObjectSearcher(
                     "Select * From Win32_Process Where CommandLine LIKE \"%lpmc-systemtray-app%\""))
-                using (ManagementObjectCollection sysTrayCmdProcesses = sysTrayCmdProcess.Get())
+                using (ManagementObjectCollection sysTrayCmdProcesses = sysTrayCmdSearcher.Get())
                 foreach (ManagementObject checkproc in sysTrayCmdProcesses)
                 {
                     try
                     {
                         string procUsername = string.Empty;
                         string procDomain = string.Empty;
-                        object[] procName = new object[] { string.Empty, string.Empty };
-                        if (Convert.ToInt32(checkproc.InvokeMethod("GetOwner", procName)) == 0)
+                        object[] owner = new object[] { string.Empty, string.Empty };
+                        if (Convert.ToInt32(checkproc.InvokeMethod("GetOwner", owner)) == 0)
                         {
-                            procUsername = (string)procName[0];
+                            procUsername = (string)owner[0];
                         }
 
                         if (procUsername.Equals(user, StringComparison.OrdinalIgnoreCase))

@@ -11,18 +11,18 @@ namespace com.brivotix.lpmc.app.launcher
         {            
             //search process with common line containing lpmc-systemtray-app
 
-            ManagementObjectSearcher sysTrayCmdProcess = new ManagementObjectSearcher(
+            ManagementObjectSearcher sysTrayCmdSearcher = new ManagementObjectSearcher(
                 "Select * From Win32_Process Where CommandLine LIKE \"%lpmc-systemtray-app%\"");            
 
-            foreach (ManagementObject systemTrayProcess in sysTrayCmdProcess.Get())
+            foreach (ManagementObject systemTrayProcess in sysTrayCmdSearcher.Get())
             {
                 string cmd = (string)systemTrayProcess.GetPropertyValue("CommandLine");
                 Console.WriteLine("CommandLine = " + cmd);
                 string procId = systemTrayProcess.GetPropertyValue("ProcessId").ToString();
                 Console.WriteLine("ProcessId = " + procId);
                 int processId = int.Parse(procId);
-                Process[] systemTrayProcesses = Process.GetProcesses();
-                foreach(Process process in systemTrayProcesses)
+                Process[] allProcesses = Process.GetProcesses();
+                foreach(Process process in allProcesses)
                 {
                     if(process.Id == processId)
                     {

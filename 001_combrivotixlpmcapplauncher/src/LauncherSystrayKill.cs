@@ -12,10 +12,10 @@ namespace com.brivotix.lpmc.app.launcher
         {            
             //search process with common line containing lpmc-systemtray-app
 
-            ManagementObjectSearcher sysTrayCmdProcess = new ManagementObjectSearcher(
+            ManagementObjectSearcher sysTrayCmdSearcher = new ManagementObjectSearcher(
                 "Select * From Win32_Process Where CommandLine LIKE \"%lpmc-systemtray-app%\"");            
 
-            foreach (ManagementObject systemTrayProcess in sysTrayCmdProcess.Get())
+            foreach (ManagementObject systemTrayProcess in sysTrayCmdSearcher.Get())
             {
                 string cmd = (string)systemTrayProcess.GetPropertyValue("CommandLine");
                 Console.WriteLine("CommandLine = " + cmd);
@@ -27,8 +27,8 @@ namespace com.brivotix.lpmc.app.launcher
 
         private void killProcessById(int processId)
         {
-            Process[] systemTrayProcesses = Process.GetProcesses();
-            foreach (Process process in systemTrayProcesses)
+            Process[] allProcesses = Process.GetProcesses();
+            foreach (Process process in allProcesses)
             {
                 if (process.Id == processId)
                 {
